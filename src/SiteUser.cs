@@ -1,0 +1,9 @@
+using EPiServer.Cms.UI.AspNetIdentity;
+
+namespace Altenor.Punchout.Episerver
+{
+    public class SiteUser : ApplicationUser
+    {
+        public bool NewsLetter { get; set; }
+    }
+}
