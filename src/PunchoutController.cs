@@ -229,14 +229,14 @@ namespace Altenor.Punchout.Episerver
 
             var user = await store.FindByEmailAsync(email);
 
-            var customer = CustomerContext.Current.GetContactByUserId(user.Id);
+            var customer = CustomerContext.Current.GetContactByUserId("String:" + email);
 
 
 
             if (customer == null)
                 throw new Exception("Contact not found for " + email);
 
-            return new Guid(customer.UserId);
+            return customer.PrimaryKeyId.Value;
 
         }
     }

@@ -235,7 +235,7 @@ namespace Altenor.Punchout.Episerver.Core
             }
             catch(Exception e)
             {
-                return Content(e.Message + logs.Aggregate((p, n) => p + "," + n));
+                return Content(e.Message + string.Join(",", logs));
             }
         }
 
@@ -276,7 +276,7 @@ namespace Altenor.Punchout.Episerver.Core
             }
             catch (Exception e)
             {
-                return Content(e.Message + logs.Aggregate((p, n) => p + "," + n));
+                return Content(e.Message + string.Join(",", logs));
             }
         }
 
