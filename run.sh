@@ -12,6 +12,7 @@ export ADMIN_EMAIL=$(setting AdminEmail) ADMIN_PASSWORD=$(setting AdminPassword)
 dotnet build -nologo -v q Punchout.slnx
 run=$(mktemp -d)
 trap 'kill $(jobs -p) 2>/dev/null; wait; rm -rf "$run"' EXIT
+trap 'exit 130' INT TERM
 mono stubs/PunchoutApi/bin/PunchoutApi.exe "$API_URL/" "$SITE_URL" "$ADMIN_EMAIL" "$ADMIN_PASSWORD" &
 fastcgi-mono-server4 --applications=/:"$PWD/example" --socket=tcp:127.0.0.1:$FCGI_PORT > "$run/fastcgi.log" 2>&1 &
 cat > "$run/nginx.conf" <<CONF
