@@ -59,10 +59,12 @@ namespace Example
 
     public class HomeController : Controller
     {
+        private static readonly List<Type> Registrators = InitializationEngine.TypesWith<ClientResourceRegistratorAttribute>().ToList();
+
         public ActionResult Index()
         {
             var resources = new RequiredClientResourceList();
-            foreach (var type in InitializationEngine.TypesWith<ClientResourceRegistratorAttribute>())
+            foreach (var type in Registrators)
                 ((IClientResourceRegistrator)Activator.CreateInstance(type)).RegisterResources(resources);
             return Content("<html><head>" + Scripts(resources.Header) + "</head><body><h1>Shop</h1>" + Scripts(resources.Footer) + "</body></html>", "text/html");
         }
