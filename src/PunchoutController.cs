@@ -224,11 +224,6 @@ namespace Altenor.Punchout.Episerver
         public override async Task<Guid> GetCustomerIdByEmail(string email)
         {
 
-            var usersContext = new ApplicationDbContext<SiteUser>();
-            var store = new UserStore<SiteUser>(usersContext);
-
-            var user = await store.FindByEmailAsync(email);
-
             var customer = CustomerContext.Current.GetContactByUserId("String:" + email);
 
 

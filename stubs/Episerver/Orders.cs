@@ -182,7 +182,7 @@ namespace EPiServer.Commerce.Order
         {
             lock (_orders)
             {
-                if (!_orders.Contains(order)) 
+                if (!_orders.Contains(order))
                 {
                     order.OrderLink.OrderGroupId = ++_lastId;
                     _orders.Add((OrderGroup)order);
