@@ -48,7 +48,7 @@ namespace Altenor.Punchout.Episerver
             CustomerContact.TextProperties =
                 CustomerContact.TextProperties.Union(new[] { "Email" }).Distinct();
 
-            var contacts = CustomerContext.Current.GetContactsByPattern(username);
+            var contacts = CustomerContext.Current.GetContactsByPattern(username).Where(c => string.Equals(c.Email, username, StringComparison.OrdinalIgnoreCase));
             if (contacts.Count() == 0)
             {
                 throw new HttpException(400, "Contact not found with email " + username);
@@ -65,7 +65,7 @@ namespace Altenor.Punchout.Episerver
             HttpContext.GetOwinContext().Authentication.SignIn(identity);
 
 
-            return "username=" + user.Username + "&u2=" + CustomerContext.Current.CurrentContactId.ToString();
+            return "username=" + user.Username + "&u2=" + contacts.First().PrimaryKeyId.Value.ToString();
 
 
 
@@ -88,7 +88,7 @@ namespace Altenor.Punchout.Episerver
             CustomerContact.TextProperties =
                 CustomerContact.TextProperties.Union(new[] { "Email" }).Distinct();
 
-            var contacts = CustomerContext.Current.GetContactsByPattern(form.email);
+            var contacts = CustomerContext.Current.GetContactsByPattern(form.email).Where(c => string.Equals(c.Email, form.email, StringComparison.OrdinalIgnoreCase));
 
             if (contacts.Count() == 0)
             {

@@ -49,6 +49,7 @@ namespace Tests
             var id = Site.Upsert(email);
             Assert.Equal(id, Site.Upsert(email));
             Assert.NotEqual(_site.BuyerId, id);
+            Assert.NotEqual(id, Site.Upsert(email.Substring(1)));
         }
 
         [Fact]

@@ -30,7 +30,7 @@ namespace Tests
         {
             var response = Site.Send(Site.Browser(), HttpMethod.Get, Site.StartPage(_site.Buyer));
             Assert.Equal(HttpStatusCode.Found, response.StatusCode);
-            Assert.StartsWith("/?username=" + _site.Buyer + "&u2=", response.Headers.Location.OriginalString);
+            Assert.Equal("/?username=" + _site.Buyer + "&u2=" + _site.BuyerId, response.Headers.Location.OriginalString);
             Assert.Contains(response.Headers.GetValues("Set-Cookie"), c => c.StartsWith(".AspNet.ApplicationCookie="));
         }
 
