@@ -11,6 +11,7 @@ namespace Altenor.Punchout.Episerver
     [ClientResourceRegistrator]
     public class ClientResourceRegister : IClientResourceRegistrator
     {
+        private static readonly HttpClient http = new HttpClient();
 
         public void RegisterResources(IRequiredClientResourceList requiredResources)
         {
@@ -25,15 +26,14 @@ namespace Altenor.Punchout.Episerver
 
                 var url = settings.ApiUrl + "/punchout/files/" + claim.Value + "/episerver.js?cart=" + cartId;
                                               
-                HttpClient http = new HttpClient();
-                var response = http.GetAsync(url);
+                using var response = http.GetAsync(url).Result;
                 
-                var stringResult = response.Result.Content.ReadAsStringAsync().Result;
+                var stringResult = response.IsSuccessStatusCode ? response.Content.ReadAsStringAsync().Result : "";
 
 
                 requiredResources.RequireScriptInline(stringResult).AtHeader();
 
-                requiredResources.RequireScriptInline("if(initPunchout){initPunchout();}").AtFooter();
+                requiredResources.RequireScriptInline("if(typeof initPunchout==='function'){initPunchout();}").AtFooter();
             }
         }
     }

@@ -65,7 +65,7 @@ namespace Tests
             var head = page.Substring(0, page.IndexOf("</head>"));
             Assert.Contains("function initPunchout(){window.punchout={session:\"", head);
             Assert.Contains("cart:\"" + _site.BuyerId + "\"", head);
-            Assert.EndsWith("<script>if(initPunchout){initPunchout();}</script></body></html>", page);
+            Assert.EndsWith("<script>if(typeof initPunchout==='function'){initPunchout();}</script></body></html>", page);
 
             Assert.Equal("<html><head></head><body><h1>Shop</h1></body></html>", Site.Text(Site.Browser(), HttpMethod.Get, "/"));
         }

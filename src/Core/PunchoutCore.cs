@@ -46,14 +46,15 @@ namespace Altenor.Punchout.Episerver.Core
             return data;
         }
 
+        private static readonly HttpClient client = new HttpClient();
+
         private async Task<String> Post(string path, HttpContent content)
         {
             var settings = GetSettings();
             if (!string.IsNullOrEmpty(settings.ApiUrl))
             {
                 string url = settings.ApiUrl+path;
-                HttpClient client = new HttpClient();
-                HttpResponseMessage response = await client.PostAsync(url, content);
+                using HttpResponseMessage response = await client.PostAsync(url, content);
                 string responseString = await response.Content.ReadAsStringAsync();
                 return responseString;
             }
