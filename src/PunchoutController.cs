@@ -139,7 +139,7 @@ namespace Altenor.Punchout.Episerver
 
         private void AddUserToRoles(UserStore<SiteUser> store, SiteUser user, string[] roles)
         {
-            IUserRoleStore<SiteUser, string> userRoleStore = (IUserRoleStore<SiteUser, string>)store;
+            IUserRoleStore<SiteUser, string> userRoleStore = store;
 
             using (var roleStore = new RoleStore<IdentityRole>(new ApplicationDbContext<SiteUser>()))
             {
@@ -203,9 +203,6 @@ namespace Altenor.Punchout.Episerver
             {
                 throw new HttpException(400, "Wrong Password");
             }
-
-            RoleStore<IdentityRole> roleStore = new RoleStore<IdentityRole>(usersContext);
-            RoleManager<IdentityRole> roleManager = new RoleManager<IdentityRole>(roleStore);
 
             UserManager<SiteUser> userManager = new UserManager<SiteUser>(store);
             if (!userManager.IsInRole(user.Id, "Administrators"))
